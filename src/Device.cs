@@ -1,0 +1,6 @@
+namespace Jalrovik.CSharp.Common.Models
+{
+    public class Device
+    {
+    }
+}
