@@ -163,8 +163,7 @@ namespace Fenvevo.Device.Services.SnmpDiscovery
                     DateTime end = DateTime.UtcNow.AddSeconds((int)targetInfo["snmp-timeout"]);
                     do
                     {
-                        EndPoint from = new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetwork
-                            ? IPAddress.Any : IPAddress.IPv6Any, 0);
+                        EndPoint from = socket.LocalEndPoint;
                         try
                         {
                             if (!socket.Poll(100000, SelectMode.SelectRead))
