@@ -58,8 +58,8 @@ namespace Jalrovik.CSharp.Common.Services
         }
 
         /// <summary>
-        /// Sends a single GET and returns the first varbind as text. The stopwatch times the call
-        /// but its result is not read.
+        /// Sends a single GET and returns the first varbind as text, or empty text when the GET
+        /// fails. The stopwatch times the call but its result is not read.
         /// </summary>
         private string GetOIDValue(string oid)
         {
@@ -67,6 +67,10 @@ namespace Jalrovik.CSharp.Common.Services
             var target = new SnmpTarget(targetInfo);
             SnmpData res = adaptor.SendGet(target, oid);
             stopwatch.Stop();
+            if (res.ErrorStatus != 0 || res.OpStatus != SnmpWrapper.OperationStatus.Success)
+            {
+                return string.Empty;
+            }
             // Only the first value in the response is used, because a single OID was requested.
             string modelName = res.ToValue(0).ToString();
             return modelName;
@@ -93,9 +97,9 @@ namespace Jalrovik.CSharp.Common.Services
             do
             {
                 res = adaptor.SendGet(target, JalrovikPrinterMFP);
-                // Either a zero error status or a successful operation status is enough to
+                // Both a zero error status and a successful operation status are needed to
                 // continue to the deeper checks.
-                if (res.ErrorStatus == 0 || res.OpStatus == SnmpWrapper.OperationStatus.Success)
+                if (res.ErrorStatus == 0 && res.OpStatus == SnmpWrapper.OperationStatus.Success)
                 {
                     //Investigate the rest only if the PrinterMFP OID test yields success!!
 
@@ -103,7 +107,7 @@ namespace Jalrovik.CSharp.Common.Services
                     SnmpData printCntrlStatus = adaptor.SendGet(target, "1.3.6.1.4.1.1347.40.38.1.1.1.1");
 
                     //If printCntrlStatus is successful; then grab the value
-                    if (printCntrlStatus.ErrorStatus == 0 || printCntrlStatus.OpStatus == SnmpWrapper.OperationStatus.Success)
+                    if (printCntrlStatus.ErrorStatus == 0 && printCntrlStatus.OpStatus == SnmpWrapper.OperationStatus.Success)
                     {
                         int printCntrlStatusValue = 0;
                         // A status value of 4 marks the device as busy. It is rejected and the
@@ -124,7 +128,7 @@ namespace Jalrovik.CSharp.Common.Services
                     do
                     {
                         ifTable = adaptor.SendGetNext(target, strNextOid);
-                        if (ifTable.ErrorStatus == 0 || ifTable.OpStatus == SnmpWrapper.OperationStatus.Success)
+                        if (ifTable.ErrorStatus == 0 && ifTable.OpStatus == SnmpWrapper.OperationStatus.Success)
                         {
                             // The match is on substrings, so any interface description containing
                             // "eth" or "wlan" counts.
