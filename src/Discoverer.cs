@@ -91,8 +91,8 @@ namespace Jalrovik.CSharp.Common.Services
             timer.Elapsed += timer_tick;
             timer.Interval = 1000;
 
-            // The timer polls once per second. Discovery ends on the first tick where no started
-            // discovery is still active.
+            // The timer polls once per second. Once the discoveries have been started, discovery
+            // ends on the first tick where none of them is still active.
             timer.Start();
         }
 
@@ -131,29 +131,39 @@ namespace Jalrovik.CSharp.Common.Services
 
         /// <summary>
         /// The device event handler is registered before any discovery starts, so the first devices
-        /// found are not missed.
+        /// found are not missed. A session cancelled while it was being prepared starts nothing.
         /// </summary>
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-
-            /* instead of using waitforall, lets go ahead and continue with setting up discovery */
-            EventManagerFactory.GetEventManager()
-                    .AddHandler("NEW_DEVICE_DEVENT", HandleNewDeviceEvent);
-            discovery = new SnmpDiscovery();
-            /* even though these discoveries have been built asynchronously and not added to collection in a particular order,  they are in the order we insert them now */
-            foreach (Hashtable discoveryTable in discoveries)
+            if (e.Error != null)
             {
-                try
+                Log.Error("Preparing the discoveries failed", e.Error);
+            }
+            lock (discoveriesInProgress)
+            {
+                if (isCancelled)
                 {
-                    // The IPv6 flag is true for both Ipv6 and Both modes. A table the library
-                    // rejects with ArgumentException is skipped and never tracked.
-                    discoveriesInProgress.Add(discovery.StartNetworkDiscovery(discoveryTable,
-                        parameters.LocalMode.Equals(LocalNetworkMode.Ipv6) ||
-                        parameters.LocalMode.Equals(LocalNetworkMode.Both)));
-
+                    return;
                 }
-                catch (ArgumentException) //invalid device discovery properties
+                /* instead of using waitforall, lets go ahead and continue with setting up discovery */
+                EventManagerFactory.GetEventManager()
+                        .AddHandler("NEW_DEVICE_DEVENT", HandleNewDeviceEvent);
+                discovery = new SnmpDiscovery();
+                /* even though these discoveries have been built asynchronously and not added to collection in a particular order,  they are in the order we insert them now */
+                foreach (Hashtable discoveryTable in discoveries)
                 {
+                    try
+                    {
+                        // The IPv6 flag is true for both Ipv6 and Both modes. A table the library
+                        // rejects with ArgumentException is skipped and never tracked.
+                        discoveriesInProgress.Add(discovery.StartNetworkDiscovery(discoveryTable,
+                            parameters.LocalMode.Equals(LocalNetworkMode.Ipv6) ||
+                            parameters.LocalMode.Equals(LocalNetworkMode.Both)));
+
+                    }
+                    catch (ArgumentException) //invalid device discovery properties
+                    {
+                    }
                 }
             }
         }
@@ -410,12 +420,15 @@ namespace Jalrovik.CSharp.Common.Services
         public bool IsDeviceAvailable(string ip, ref DeviceInfo op)
         {
             Hashtable targetinfo = null;
-            foreach (var submittedTarget in submittedTargets)
+            lock (this)
             {
-                if ((submittedTarget["address"] as string) == ip)
+                foreach (var submittedTarget in submittedTargets)
                 {
-                    targetinfo = submittedTarget;
-                    break;
+                    if ((submittedTarget["address"] as string) == ip)
+                    {
+                        targetinfo = submittedTarget;
+                        break;
+                    }
                 }
             }
             op = new DeviceInfo(targetinfo);
@@ -443,14 +456,19 @@ namespace Jalrovik.CSharp.Common.Services
         private void timer_tick(object sender, EventArgs e)
         {
             elapsedTime++;
-            bool stillDiscovering = false;
+            // The session is still being prepared until the completed callback has started the
+            // discoveries.
+            bool stillDiscovering = discovery == null;
 
             // A single discovery still running keeps the session alive.
-            foreach (var discoveryId in discoveriesInProgress)
+            lock (discoveriesInProgress)
             {
-                if (discovery.IsDiscoveryActive(discoveryId))
+                foreach (var discoveryId in discoveriesInProgress)
                 {
-                    stillDiscovering = true;
+                    if (discovery.IsDiscoveryActive(discoveryId))
+                    {
+                        stillDiscovering = true;
+                    }
                 }
             }
             if (!stillDiscovering)
@@ -467,15 +485,18 @@ namespace Jalrovik.CSharp.Common.Services
         /// </summary>
         public void Cancel()
         {
-            if (isCancelled)
+            lock (discoveriesInProgress)
             {
-                return;
+                if (isCancelled)
+                {
+                    return;
+                }
+                isCancelled = true;
             }
             // The handler is removed first, so no new device is reported once the session is
             // ending.
             EventManagerFactory.GetEventManager()
                     .RemoveHandler("NEW_DEVICE_DEVENT", HandleNewDeviceEvent);
-            isCancelled = true;
             IsDiscoveryActive = false;
             timer.Stop();
             // Stopping the discoveries runs on a background worker, so the calling thread

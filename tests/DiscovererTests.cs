@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Fenvevo.Device.Applications.AddDeviceWizard;
 using Jalrovik.CSharp.Common.Models;
@@ -51,14 +53,28 @@ namespace Jalrovik.CSharp.Common.Tests
             Assert.False(discoverer.IsDiscoveryActive);
         }
 
+        /// <summary>
+        /// A name server on 127.0.0.1 that never answers. tests/run has the resolver give up on it
+        /// after 2 seconds, so "lab-printer.invalid" takes longer than the Discoverer's first timer
+        /// tick to fail before the bare name resolves.
+        /// </summary>
+        private static UdpClient SilentNameServer()
+        {
+            return new UdpClient(new IPEndPoint(IPAddress.Loopback, 53));
+        }
+
         [Theory]
-        [InlineData("192.0.2.2")]
-        [InlineData("lab-printer")]
-        public void ByAddressReportsThePrinterByItsAddressOrHostName(string address)
+        [InlineData("192.0.2.2", false)]
+        [InlineData("lab-printer", false)]
+        [InlineData("lab-printer", true)]
+        public void ByAddressReportsThePrinterByItsAddressOrHostName(string address, bool slowNameServer)
         {
             var parameters = Parameters(DiscoveryMode.ByAddress, address);
             parameters.DomainName = "invalid";
-            Discover(parameters);
+            using (slowNameServer ? SilentNameServer() : null)
+            {
+                Discover(parameters);
+            }
             FoundEventArgs printer = Assert.Single(found);
             Assert.Equal("192.0.2.2", printer.Ip);
             Assert.Equal("LAB-MFP 100", printer.ModelName);
@@ -113,6 +129,22 @@ namespace Jalrovik.CSharp.Common.Tests
             Assert.Empty(found);
             Assert.False(discoverer.IsDiscoveryActive);
             Assert.Equal(new[] { "IsDiscoveryActive" }, changes);
+        }
+
+        [Fact]
+        public void CancelWhilePreparingStartsNoDiscovery()
+        {
+            var parameters = Parameters(DiscoveryMode.ByAddress, "lab-printer");
+            parameters.DomainName = "invalid";
+            using (SilentNameServer())
+            {
+                Start(parameters);
+                discoverer.Cancel();
+                Assert.True(complete.Wait(TimeSpan.FromSeconds(5)), "DiscoverComplete");
+                Thread.Sleep(4000);
+            }
+            Assert.Equal(1, completions);
+            Assert.Empty(found);
         }
 
         [Fact]
