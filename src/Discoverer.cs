@@ -44,10 +44,10 @@ namespace Jalrovik.CSharp.Common.Services
         private readonly List<Hashtable> discoveries;
         private readonly List<string> discoveriesInProgress;
         /// <summary>
-        /// Despite its name, this list holds serial numbers. It suppresses devices already reported
-        /// when they answer again from another address or another scan.
+        /// Suppresses devices already reported when they answer again from another address or
+        /// another scan.
         /// </summary>
-        private readonly List<string> submittedAddresses;
+        private readonly List<string> submittedSerialNumbers;
         private readonly List<Hashtable> submittedTargets;
 
 
@@ -71,7 +71,7 @@ namespace Jalrovik.CSharp.Common.Services
 
             discoveries = new List<Hashtable>();
             discoveriesInProgress = new List<string>();
-            submittedAddresses = new List<string>();
+            submittedSerialNumbers = new List<string>();
             submittedTargets = new List<Hashtable>();
 
             worker = new BackgroundWorker();
@@ -189,9 +189,9 @@ namespace Jalrovik.CSharp.Common.Services
                             string serialNumber = deviceInfo.GetSerialNumber();
                             // The serial number is read before the costly MFP probe, so a device
                             // already reported is skipped without probing it again.
-                            if (!submittedAddresses.Contains(serialNumber) && deviceInfo.IsActiveMFP())
+                            if (!submittedSerialNumbers.Contains(serialNumber) && deviceInfo.IsActiveMFP())
                             {
-                                submittedAddresses.Add(serialNumber);
+                                submittedSerialNumbers.Add(serialNumber);
                                 submittedTargets.Add(targetInfo);
                                 Log.Info("Found Wi-Fi Capable Jalrovik Device: " + address);
                                 ping_Completed(address, deviceInfo.GetModelName(), deviceInfo.GetHostName());
