@@ -1,6 +1,5 @@
 using System.Collections;
 using Fenvevo.Core.Adaptors;
-using System.Diagnostics;
 using Fenvevo.Core.Adaptors.Snmp;
 
 namespace Jalrovik.CSharp.Common.Services
@@ -59,21 +58,18 @@ namespace Jalrovik.CSharp.Common.Services
 
         /// <summary>
         /// Sends a single GET and returns the first varbind as text, or empty text when the GET
-        /// fails. The stopwatch times the call but its result is not read.
+        /// fails.
         /// </summary>
         private string GetOIDValue(string oid)
         {
-            var stopwatch = Stopwatch.StartNew();
             var target = new SnmpTarget(targetInfo);
             SnmpData res = adaptor.SendGet(target, oid);
-            stopwatch.Stop();
             if (res.ErrorStatus != 0 || res.OpStatus != SnmpWrapper.OperationStatus.Success)
             {
                 return string.Empty;
             }
             // Only the first value in the response is used, because a single OID was requested.
-            string modelName = res.ToValue(0).ToString();
-            return modelName;
+            return res.ToValue(0).ToString();
         }
 
         /// <summary>
@@ -83,7 +79,6 @@ namespace Jalrovik.CSharp.Common.Services
         public bool IsActiveMFP()
         {
             bool isMFP = true;
-            var stopwatch = Stopwatch.StartNew();
             var target = new SnmpTarget(targetInfo);
             // The number of passes follows the target's Retry setting. With Retry 3 the probe runs
             // at most 3 times, but a break ends it early.
@@ -149,7 +144,6 @@ namespace Jalrovik.CSharp.Common.Services
                         errCnt++;
                     } while (errCnt < 5);
                 }
-                stopwatch.Stop();
                 retryCount--;
             } while (retryCount > 0);
             // Only the last MFP GET response is judged here. An earlier pass that succeeded does
