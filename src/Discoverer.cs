@@ -34,7 +34,7 @@ namespace Jalrovik.CSharp.Common.Services
         //inputs
         private readonly DiscoveryParameters parameters;
         //components
-        private readonly BackgroundWorker worker;
+        private readonly BackgroundWorker backgroundWorkerPrepare;
         private readonly BackgroundWorker backgroundWorkerCancel;
         private SnmpDiscovery discovery;
         /// <summary>
@@ -74,13 +74,13 @@ namespace Jalrovik.CSharp.Common.Services
             submittedSerialNumbers = new List<string>();
             submittedTargets = new List<Hashtable>();
 
-            worker = new BackgroundWorker();
-            worker.DoWork +=
+            backgroundWorkerPrepare = new BackgroundWorker();
+            backgroundWorkerPrepare.DoWork +=
                 backgroundWorkerPrepare_DoWork;
-            worker.RunWorkerCompleted +=
-                worker_RunWorkerCompleted;
+            backgroundWorkerPrepare.RunWorkerCompleted +=
+                backgroundWorkerPrepare_RunWorkerCompleted;
 
-            worker.RunWorkerAsync();
+            backgroundWorkerPrepare.RunWorkerAsync();
 
             backgroundWorkerCancel = new BackgroundWorker();
             backgroundWorkerCancel.DoWork += backgroundWorkerCancel_DoWork;
@@ -133,7 +133,7 @@ namespace Jalrovik.CSharp.Common.Services
         /// The device event handler is registered before any discovery starts, so the first devices
         /// found are not missed. A session cancelled while it was being prepared starts nothing.
         /// </summary>
-        private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void backgroundWorkerPrepare_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (e.Error != null)
             {
