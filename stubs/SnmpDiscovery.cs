@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Numerics;
 using System.Threading;
 using Fenvevo.Core.Services.Messaging;
+using Fenvevo.Device.Applications.AddDeviceWizard;
 
 namespace Fenvevo.Device.Services.SnmpDiscovery
 {
@@ -196,16 +197,16 @@ namespace Fenvevo.Device.Services.SnmpDiscovery
             /// </summary>
             private static byte[] Probe(int version, string community)
             {
-                byte[] pdu = Tlv(0xA0, Integer(1), Integer(0), Integer(0), Tlv(0x30, version == 3
+                byte[] pdu = Tlv(0xA0, Integer(1), Integer(0), Integer(0), Tlv(0x30, version == (int)SnmpVersion.V3
                     ? new byte[0]
                     : Tlv(0x30, Tlv(0x06, 0x2B, 6, 1, 2, 1, 1, 2, 0), Tlv(0x05, new byte[0]))));
-                if (version != 3)
+                if (version != (int)SnmpVersion.V3)
                 {
                     return Tlv(0x30, Integer(version), Text(community), pdu);
                 }
                 byte[] header = Tlv(0x30, Integer(1), Integer(65507), Tlv(0x04, 0x04), Integer(3));
                 byte[] security = Tlv(0x04, Tlv(0x30, Text(""), Integer(0), Integer(0), Text(""), Text(""), Text("")));
-                return Tlv(0x30, Integer(3), header, security, Tlv(0x30, Text(""), Text(""), pdu));
+                return Tlv(0x30, Integer(version), header, security, Tlv(0x30, Text(""), Text(""), pdu));
             }
 
             private static byte[] Integer(int value)
